@@ -124,7 +124,7 @@ namespace TelveLia
 
         private void ConnectServer()
         {
-            IPEndPoint address = new IPEndPoint(IPAddress.Parse("203.0.113.10"), 1510);
+            IPEndPoint address = new IPEndPoint(IPAddress.Parse(TelveLia.Properties.Settings.Default.Server), 1510);
             var future = connector.Connect(address).Await();
 
             if (future.Connected)

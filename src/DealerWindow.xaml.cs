@@ -14,7 +14,6 @@ using MahApps.Metro.Controls.Dialogs;
 using SAE.J2534;
 using System.Windows.Threading;
 using ControlzEx.Theming;
-using SAE.J2534.Ecu;
 using SAE.J2534.Exceptions;
 using TelveLia.Properties;
 using System.Net.NetworkInformation;
@@ -48,8 +47,7 @@ namespace TelveLia
         string[] drivers = { "openport", "godiag", "passthrupro" };
         int driverIndex = 0;
 
-        private Flasher flasher = null;
-        private bool fileDownloaded = false;
+        private bool dtcsRead = false;
         public ProgressDialogController flashController = null;
         public ProgressDialogController controller = null;
 
@@ -60,6 +58,7 @@ namespace TelveLia
             data = n; 
             appVersion.Text = data.appVersion;
             currentTask.Text = data.currentTask;
+            data.UpdadeTaskTB(currentTask);
             progressBar.Visibility = Visibility.Hidden;
             System.Windows.Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
             this.Loaded += DealerWindow_Loaded;
@@ -84,8 +83,11 @@ namespace TelveLia
 
         public void Debug(string message)
         {
-            ConsoleOutput.AppendText(message + Environment.NewLine);
-            ConsoleOutput.ScrollToEnd();
+            Dispatcher.Invoke(() =>
+            {
+                ConsoleOutput.AppendText(message + Environment.NewLine);
+                ConsoleOutput.ScrollToEnd();
+            });
         }
 
         private void ToggleSwitch_Toggled(object sender, RoutedEventArgs e)
@@ -165,7 +167,7 @@ namespace TelveLia
         {
             this.partNumber = "";
             Debug("User requested ECU identification...");
-            await CableConnect();
+            await CableConnect(Identification);
             
             if (this.partNumber != "")
             {
@@ -182,7 +184,7 @@ namespace TelveLia
             Debug("");
         }
 
-        private async Task CableConnect()
+        private async Task CableConnect(Func<Channel, bool> request)
         {
             await Task.Run(() =>
             {
@@ -198,10 +200,10 @@ namespace TelveLia
                 return Task.CompletedTask;
             });
 
-            await IdentificationInit();
+            await IdentificationInit(request);
         }
 
-        private async Task IdentificationInit()
+        private async Task IdentificationInit(Func<Channel, bool> request)
         {
             await Task.Run(async () =>
             {
@@ -225,7 +227,7 @@ namespace TelveLia
 
                                 if (!channelSetupError)
                                 {
-                                    if (!Identification(Channel))
+                                    if (!request(Channel))
                                     {
                                         identificationError = true;
                                     }
@@ -262,7 +264,7 @@ namespace TelveLia
                     else
                     {
                         this.driverIndex++;
-                        await CableConnect();
+                        await CableConnect(request);
                         return Task.CompletedTask;
                     }
                 }
@@ -467,16 +469,65 @@ namespace TelveLia
             rxSequence = 0;
         }
 
-        private void dtcs_Click(object sender, RoutedEventArgs e)
+        private async void dtcs_Click(object sender, RoutedEventArgs e)
         {
+            this.dtcsRead = false;
+            Debug("User requested DTC reading...");
+            await CableConnect(ReadDtcs);
+
+            if (!this.dtcsRead)
+            {
+                Debug("Couldn't read the DTCs from the ECU.");
+            }
+
+            Debug("");
+        }
+
+        // KWP2000 ReadDiagnosticTroubleCodesByStatus: 58 N, then N times DTC high, DTC low, status.
+        private bool ReadDtcs(Channel channel)
+        {
+            channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), 0x00, 0x04, 0x18, 0x02, 0xFF, 0x00 });
+            incrementTxSequence();
+            byte[] rcvMsg = channel.GetMessage().Messages[0].Data;
+            if (rcvMsg[4] != 0xB0 + txSequence)
+            {
+                return false;
+            }
+            rcvMsg = channel.GetMessage().Messages[0].Data;
+            List<byte> answer = new List<byte>(rcvMsg.Skip(7));
+            while (rcvMsg[4] >> 4 == 0x2)
+            {
+                incrementRxSequence();
+                rcvMsg = channel.GetMessage().Messages[0].Data;
+                answer.AddRange(rcvMsg.Skip(5));
+            }
+            incrementRxSequence();
+            channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0xB0 + rxSequence) });
+
+            if (answer[0] != 0x58)
+            {
+                return true;
+            }
+            this.dtcsRead = true;
+            if (answer[1] == 0)
+            {
+                Debug("No DTC stored.");
+            }
+            for (int i = 0; i < answer[1]; i++)
+            {
+                byte high = answer[2 + 3 * i];
+                Debug("PCBU"[high >> 6] + ((high & 0x3F) << 8 | answer[3 + 3 * i]).ToString("X4") + " status 0x" + answer[4 + 3 * i].ToString("X2"));
+            }
+            return true;
         }
 
         public async void Send_OK_SignalToFlasher(object sender, EventArgs e)
         {
             await flashController.CloseAsync();
+            SleepModeManager.AllowSleepMode();
         }
 
-        private bool isSupportedMED9(string pn)
+        private static bool isSupportedMED9(string pn)
         {
             var med9PNs = new List<string>() { "03H906032", "8P0907115" };
 
@@ -491,9 +542,9 @@ namespace TelveLia
             return false;
         }
 
-        private async Task DownloadFile(Calibration tune)
+        private static async Task<bool> DownloadFile(Calibration tune, ProgressDialogController flashController)
         {
-            string url = "https://downloads.example/beldador/files/" + tune.url;
+            string url = Settings.Default.FilesUrl + tune.url;
             string savePath = "t.rff"; 
 
             using (HttpClient httpClient = new HttpClient())
@@ -509,7 +560,7 @@ namespace TelveLia
                             flashController.SetMessage("Retrieved tune from server. Preparing flashing process...");
                             flashController.Maximum = 1;
                             flashController.SetProgress(1);
-                            this.fileDownloaded = true;
+                            return true;
                         }
                     }
                     else
@@ -524,12 +575,12 @@ namespace TelveLia
                     flashController.SetCancelable(true);
                 }
             }
+            return false;
         }
 
         private async void FlashCal_Click(object sender, RoutedEventArgs e)
         {
             Data.driver = drivers[0];
-            this.fileDownloaded = false;
             MetroDialogSettings settings = new MetroDialogSettings()
             {
                 NegativeButtonText = "OK",
@@ -539,34 +590,40 @@ namespace TelveLia
             flashController = await this.ShowProgressAsync("Flashing calibration", "This could take a few minutes.", false, settings);
             flashController.Canceled += Send_OK_SignalToFlasher;
 
+            await FlashCalibration(this, this.flashController, this.data, this.loadedCalibration, this.loadedCalibration.PartNumber, this.vin, this.smartWrite, this.fullWrite, this.recovery);
+        }
+
+        // Flashes a calibration (the dealer's) or a tune (the user's): the flasher by part number, the file's download
+        // and CRC32 check, the ignition prompts, then the flash session on the server and on the ECU.
+        public static async Task FlashCalibration(MahApps.Metro.Controls.MetroWindow window, ProgressDialogController flashController, Data data,
+            Calibration calibration, string partNumber, string vin, bool smartWrite, bool fullWrite, bool recovery)
+        {
+            Flasher flasher;
             bool me711 = false;
-            bool med9 = false;
-            if (isSupportedMED9(this.loadedCalibration.PartNumber))
+            if (isSupportedMED9(partNumber))
             {
-                this.flasher = new MED9TP2(this);
-                med9 = true;
-            } else if (this.loadedCalibration.PartNumber.ToUpper().Contains("906032"))
+                flasher = new MED9TP2(window);
+            } else if (partNumber.ToUpper().Contains("906032"))
             {
-                this.flasher = new ME711TP2(this);
+                flasher = new ME711TP2(window);
                 me711 = true;
             }
             else
             {
-                this.flasher = new ME17TP2(this);
+                flasher = new ME17TP2(window);
             }
 
-            await DownloadFile(this.loadedCalibration);
-            if (this.fileDownloaded)
+            if (await DownloadFile(calibration, flashController))
             {
                 Crc32 crc32 = new Crc32();
                 String hash = String.Empty;
                 using (FileStream fs = File.Open("t.rff", FileMode.Open))
                     foreach (byte b in crc32.ComputeHash(fs)) hash += b.ToString("x2").ToLower();
 
-                if (!loadedCalibration.crc32.Contains('-'))
+                if (!calibration.crc32.Contains('-'))
                 {
-                    this.data.needPatch = true;
-                    if (loadedCalibration.crc32.ToUpper() != hash.ToUpper())
+                    data.needPatch = true;
+                    if (calibration.crc32.ToUpper() != hash.ToUpper())
                     {
                         flashController.SetTitle("Error");
                         flashController.SetMessage("File seems corrupted. Please contact support. " + hash.ToUpper());
@@ -575,32 +632,37 @@ namespace TelveLia
                     }
                 } else
                 {
-                    this.data.needPatch = false;
+                    data.needPatch = false;
                 }
 
+                SleepModeManager.PreventSleepMode();
                 await Task.Run(async () =>
                 {
-                    await this.Dispatcher.Invoke(async () =>
+                    await window.Dispatcher.Invoke(async () =>
                     {
-                        await this.ShowMessageAsync("Action required", "Turn ignition to the OFF position. Then click OK.");
+                        await window.ShowMessageAsync("Action required", "Turn ignition to the OFF position. Then click OK.");
                     });
 
-                    await this.Dispatcher.Invoke(async () =>
+                    await window.Dispatcher.Invoke(async () =>
                     {
-                        await this.ShowMessageAsync("Action required", "Turn ignition to the ON position. Then click OK.");
+                        await window.ShowMessageAsync("Action required", "Turn ignition to the ON position. Then click OK.");
                     });
-                    this.data.StartFlash(this.loadedCalibration.Id, "", this.loadedCalibration.url);
+                    if (data.flashingLocked)
+                    {
+                        data.VinLock(calibration.Id, vin);
+                    }
+                    data.StartFlash(calibration.Id, vin, calibration.url);
                     if (!me711)
                     {
-                        flasher.FlashFile("t.rff", this.loadedCalibration.sa2, this.loadedCalibration.blockStart, this.loadedCalibration.blockEnd, this.flashController, this.data);
+                        flasher.FlashFile("t.rff", calibration.sa2, calibration.blockStart, calibration.blockEnd, flashController, data);
                     }
                     else
                     {
                         LinkedList<int> start = new LinkedList<int>(); ;
                         LinkedList<int> end = new LinkedList<int>();
-                        this.data.smartWriting = this.smartWrite;
-                        this.data.fullWrite = this.fullWrite;
-                        flasher.FlashFile("t.rff", this.loadedCalibration.sa2, start, end, this.flashController, this.data, this.recovery);
+                        data.smartWriting = smartWrite;
+                        data.fullWrite = fullWrite;
+                        flasher.FlashFile("t.rff", calibration.sa2, start, end, flashController, data, recovery);
                     }
 
                     return Task.CompletedTask;

@@ -1,10 +1,9 @@
-using Common;
+using BCB2000Decompressor;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Win32;
 using MoreLinq;
 using MoreLinq.Extensions;
 using Org.BouncyCastle.Crypto.Signers;
-using RomRaider.Logger.Ecu.Definition.Axis;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -18,7 +17,6 @@ using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Xml.Linq;
-using static SAE.J2534.RDLL;
 
 namespace TelveLia
 {
@@ -35,9 +33,9 @@ namespace TelveLia
         private byte txSequence = 0;
         int chunkSize = 255;
         private byte[] sa2InstructionTape;
-        private LinkedList<byte[]> blocks = new();
-        private LinkedList<int> blockStart = new();
-        private LinkedList<int> blockEnd = new();
+        protected LinkedList<byte[]> blocks = new();
+        protected LinkedList<int> blockStart = new();
+        protected LinkedList<int> blockEnd = new();
         int CHUNK_SIZE = 0xFFF;
         readonly uint[] Crc32Table = new uint[256];
         TP20 tp20;
@@ -537,7 +535,7 @@ namespace TelveLia
         }
         #endregion
 
-        private bool LoadBlocks(string inputFilePath)
+        protected virtual bool LoadBlocks(string inputFilePath)
         {
             if (!ReadByteFromFile(inputFilePath)) return false;
             var test = SelectBytesWithAddressRange(0x00, 0x02);
@@ -588,142 +586,6 @@ namespace TelveLia
 
             return bytes;
         }
-
-        private byte[] EncryptFakeCompress(byte[] data, string key)
-        {
-            byte[] checksum = CalculateCRC32(data);
-            using (MemoryStream stream = new MemoryStream())
-            {
-                using (BinaryWriter writer = new BinaryWriter(stream))
-                {
-                    int i = 0;
-                    int bytesLeft = data.Length;
-                    int maxSizeBytes = 16;
-                    int btw = 0;
-                    while (i < data.Length)
-                    {
-                        bytesLeft = data.Length - i;
-                        if (btw == maxSizeBytes)
-                        {
-                            btw = 0;
-                        }
-                        if (btw == 0)
-                        {
-                            byte size, cSize;
-
-                            // Write the size or remaining size of bytes to repeat
-                            if (bytesLeft >= maxSizeBytes)
-                            {
-                                var s = CalculateSizeBytes(maxSizeBytes);
-                                size = s[0];
-                                cSize = s[1];
-                            }
-                            else
-                            {
-                                var s = CalculateSizeBytes(bytesLeft);
-                                size = s[0];
-                                cSize = s[1];
-                            }
-
-                            writer.Write(size);
-
-                            writer.Write(cSize);
-                        }
-                        // Write the remaining bytes
-                        writer.Write(data[i]);
-                        btw++;
-                        i++;
-                    }
-                }
-                byte[] originalBytes = stream.ToArray();
-                byte[] encryptedBytes = new byte[originalBytes.Length];
-                for (int i = 0; i < originalBytes.Length; i++)
-                {
-                    encryptedBytes[i] = (byte)(originalBytes[i] ^ key[i % key.Length]);
-                }
-
-                return encryptedBytes;
-            }
-        }
-
-
-        private byte[] GetNextCompressedBlockWithBoschMode(uint maxBlockSize, byte[] data, string key)
-        {
-            Debug.Assert(data != null, "message data is null");
-            Debug.Assert(data.Length != 0, "message data is empty");
-
-            List<byte> compressedData = new();
-            uint remainderPos = 0;
-            while (remainderPos < data.Length)
-            {
-                uint processSize = Math.Min(maxBlockSize - 2, (uint)data.Length - remainderPos);
-                if (processSize == 0)
-                    break;
-
-                uint startPos = remainderPos;
-                uint endPos = remainderPos;
-                bool foundRepat = false;
-
-                // repeated byte may cross maxBlockSize limit
-                for (uint lookAheadPos = remainderPos; lookAheadPos < Math.Min(remainderPos + processSize - 1, (uint)(data.Length - 1)); lookAheadPos++)
-                {
-                    if (data[(int)lookAheadPos] == data[(int)(lookAheadPos + 1)])
-                    {
-                        // found repeated byte - now determine fragment
-                        startPos = lookAheadPos;
-                        // skip second repeated byte
-                        uint seekRealEndPos = startPos + 1;
-                        while (seekRealEndPos < Math.Min(startPos + 0x1000, (uint)data.Length))
-                        {
-                            if (data[(int)startPos] == data[(int)seekRealEndPos])
-                            {
-                                seekRealEndPos++;
-                            }
-                            else
-                            {
-                                break;
-                            }
-                        }
-                        endPos = seekRealEndPos - 1;
-                        foundRepat = true;
-                        break;
-                    }
-                }
-
-
-                if (foundRepat && startPos == remainderPos)
-                {
-                    ushort countBytesToRepeat = (ushort)(endPos - startPos + 1);
-                    ushort countBytesToRepeatAndIdentif = (ushort)(0x8000 | (0x3FFF & countBytesToRepeat));
-                    compressedData.Add((byte)((countBytesToRepeatAndIdentif >> 8) & 0xFF));
-                    compressedData.Add((byte)((countBytesToRepeatAndIdentif >> 0) & 0xFF));
-
-                    compressedData.Add((byte)(data[startPos]));
-                    remainderPos += countBytesToRepeat;
-                }
-                else
-                {
-                    ushort countBytesToCopy = (ushort)(processSize - (processSize % 2)); // must be even
-                    ushort countBytesToCopyAndIdentif = (ushort)(0x0000 | (0x3FFF & countBytesToCopy));
-                    compressedData.Add((byte)((countBytesToCopyAndIdentif >> 8) & 0xFF));
-                    compressedData.Add((byte)((countBytesToCopyAndIdentif >> 0) & 0xFF));
-                    // take rest
-                    compressedData.AddRange(data.Skip((int)remainderPos).Take(countBytesToCopy));
-                    remainderPos += countBytesToCopy;
-                }
-            }
-            byte[] output = compressedData.ToArray();
-            byte[] encryptedBytes = new byte[output.Length];
-            for (int i = 0; i < output.Length; i++)
-            {
-                encryptedBytes[i] = (byte)(output[i] ^ key[i % key.Length]);
-            }
-            return encryptedBytes;
-        }
-
-
-
-
 
         private bool StartSeed()
         {
@@ -1285,7 +1147,7 @@ namespace TelveLia
             return ret[4] == 0xA1;
         }
 
-        private bool ReadByteFromFile(string inputFilePath)
+        protected bool ReadByteFromFile(string inputFilePath)
         {
             try
             {
@@ -1319,7 +1181,7 @@ namespace TelveLia
             hexContent = BitConverter.ToString(selectedBytes).Replace("-", "");
         }
 
-        private byte[] SelectBytesWithAddressRange(int startAddress, int endAddress)
+        protected byte[] SelectBytesWithAddressRange(int startAddress, int endAddress)
         {
             int start = startAddress; // Starting index (inclusive)
             int count = endAddress - startAddress + 1; // Number of bytes to copy                                                       
