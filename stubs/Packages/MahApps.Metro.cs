@@ -172,8 +172,11 @@ namespace MahApps.Metro.Controls.Dialogs
         {
             return dialog.Dispatcher.InvokeAsync(() =>
             {
-                IsOpen = false;
-                dialog.Close();
+                if (IsOpen)
+                {
+                    IsOpen = false;
+                    dialog.Close();
+                }
             }).Task;
         }
     }
