@@ -233,11 +233,14 @@ namespace SAE.J2534
             PassThruMsg msg = new PassThruMsg(protocol, Array.Empty<byte>());
             uint count = 1;
             int status = api.ReadMsgs(channelId, ref msg, ref count, (uint)DefaultRxTimeout);
-            if (count == 0 && (status == ERR_TIMEOUT || status == ERR_BUFFER_EMPTY))
+            if (count == 0)
             {
+                if (status != ERR_TIMEOUT && status != ERR_BUFFER_EMPTY)
+                {
+                    API.Check(status);
+                }
                 return new GetMessageResults { Messages = Array.Empty<Message>() };
             }
-            API.Check(status);
             byte[] data = new byte[msg.DataSize];
             Array.Copy(msg.Data, data, data.Length);
             return new GetMessageResults { Messages = new[] { new Message { Data = data } } };
