@@ -14,10 +14,7 @@ namespace SAE.J2534.Exceptions
     {
         public J2534Exception(int status) : base("J2534 error 0x" + status.ToString("X2"))
         {
-            Status = status;
         }
-
-        public int Status { get; }
     }
 }
 
