@@ -689,27 +689,6 @@ public class ME711TP2 : Flasher
     }
 
 
-    public byte[] CalculateSizeBytes(uint x)
-    {
-        if (x > 0x3FFF)
-        {
-            throw new ArgumentException("x must be between 0 and 16383");
-        }
-
-        ushort value = (ushort)x;
-
-        // Convert the 2-byte unsigned integer to an array of bytes
-        byte[] result = BitConverter.GetBytes(value);
-
-        // If the system uses little-endian byte order, reverse the array
-        if (BitConverter.IsLittleEndian)
-        {
-            Array.Reverse(result);
-        }
-
-        return result;
-    }
-
     private bool ChannelSetup(SAE.J2534.Channel channel)
     {
         // Reset Tx and Rx values

@@ -568,25 +568,6 @@ namespace TelveLia
             return true;
         }
 
-        public byte[] CalculateSizeBytes(uint x)
-        {
-            if (x > 16383)
-            {
-                throw new ArgumentException("x must be between 0 and 16383");
-            }
-
-            ushort value = (ushort)x;
-            byte[] bytes = BitConverter.GetBytes(value);
-
-            // Ensure the bytes are in the correct order (Big Endian)
-            if (BitConverter.IsLittleEndian)
-            {
-                Array.Reverse(bytes);
-            }
-
-            return bytes;
-        }
-
         private bool StartSeed()
         {
             tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), 0x00, 0x02, 0x27, 0x01 });
@@ -689,24 +670,6 @@ namespace TelveLia
 
 
 
-        public byte[] CalculateSizeBytes(int x)
-        {
-            if (x < 0 || x > 16383)
-            {
-                throw new ArgumentException("x must be between 0 and 16383");
-            }
-
-            ushort value = (ushort)x;
-            byte[] bytes = BitConverter.GetBytes(value);
-
-            // Ensure the bytes are in the correct order (Big Endian)
-            if (BitConverter.IsLittleEndian)
-            {
-                Array.Reverse(bytes);
-            }
-
-            return bytes;
-        }
         private bool TransferData(byte[] data,bool noCompression = false)
         {
             BCB2000Compressor.compressionCompleted.Reset();
