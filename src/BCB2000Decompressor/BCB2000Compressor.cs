@@ -150,7 +150,7 @@ public static class BCB2000Compressor
 
             if (foundRepeats  && start == currentMessageSize)
             {
-                ushort forCmdBlockSize = (ushort)((end - start + 1) & ~1u); // an odd run is taken one byte shorter: every count stays even
+                ushort forCmdBlockSize = (ushort)((end - start + 1) & ~1u); // an odd run is taken one byte shorter: every count but that of a block's odd last byte stays even
                 ushort runLengthBlockHeader = (ushort)(0x8000 | (0x3FFF & forCmdBlockSize));
 
                 compressedData.Add((byte)((runLengthBlockHeader >> 8) & 0xFF));
@@ -161,7 +161,7 @@ public static class BCB2000Compressor
             }
             else
             {
-                ushort forCmdBlockSize = (ushort)(maxRawDataSize - (maxRawDataSize % 2));
+                ushort forCmdBlockSize = (ushort)Math.Max(1u, maxRawDataSize - (maxRawDataSize % 2)); // the odd last byte of a block goes alone
                 ushort rawDataBlockHeader = (ushort)(0x0000 | (0x3FFF & forCmdBlockSize));
 
                 compressedData.Add((byte)((rawDataBlockHeader >> 8) & 0xFF));

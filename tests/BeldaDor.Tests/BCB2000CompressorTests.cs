@@ -61,6 +61,13 @@ public class BCB2000CompressorTests
     }
 
     [Fact]
+    public void OddBlockEndsWithItsLastByte()
+    {
+        byte[] odd = Data.Append((byte)7).ToArray();
+        Assert.Equal(odd, Decode(Run(odd, false), new List<int>()));
+    }
+
+    [Fact]
     public void UncompressedFormIsLiteralGroupsOf16()
     {
         List<int> counts = new List<int>();
