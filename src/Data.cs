@@ -92,7 +92,7 @@ namespace TelveLia
 
         public void PopUp(String title, String message)
         {
-            window.Dispatcher.Invoke(async () => {
+            window?.Dispatcher.Invoke(async () => {
                 if (window != null)
                 {
                     if (window is TunesBrowser)
@@ -149,6 +149,7 @@ namespace TelveLia
 
         public void LoadToken(String token)
         {
+            IoSession session = this.session;
             if (session != null)
             {
                 unconfirmedToken = token;
@@ -159,6 +160,7 @@ namespace TelveLia
 
         public void Login(string email, string password)
         {
+            IoSession session = this.session;
             if (session != null)
             {
                 this.email = email;
@@ -182,6 +184,7 @@ namespace TelveLia
 
         public void Fetch(String vin, String partNumber)
         {
+            IoSession session = this.session;
             if (session != null)
             {
                 vinCopy = vin;
@@ -195,6 +198,7 @@ namespace TelveLia
 
         public void VinLock(String tuneID, String vin)
         {
+            IoSession session = this.session;
             if (session != null)
             {
                 session.Write("LOCK|" + tuneID + "|" + vin);
@@ -207,6 +211,7 @@ namespace TelveLia
 
         public void StartFlash(String tuneID, String vin, String fileUrl)
         {
+            IoSession session = this.session;
             if (session != null)
             {
                 if (dealerMode == false)
@@ -226,6 +231,7 @@ namespace TelveLia
 
         public void CompleteFlash()
         {
+            IoSession session = this.session;
             if (session != null)
             {
                 session.Write("FLASHC|" + flashSessionID);

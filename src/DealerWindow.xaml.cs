@@ -260,6 +260,7 @@ namespace TelveLia
                 {
                     if (this.driverIndex == drivers.Length - 1)
                     {
+                        this.driverIndex = 0;
                     }
                     else
                     {
@@ -310,7 +311,7 @@ namespace TelveLia
                 if (channel.GetMessage().Messages[0].Data[7] == 0xC2)
                 {
                     incrementRxSequence();
-                    channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x0B + rxSequence), 0x00, 0x01, 0x82 });
+                    channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0xB0 + rxSequence) });
                     channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x0A + txSequence) });
                     Console.WriteLine("Channel closed.");
                     resetRxSequence();
@@ -322,6 +323,8 @@ namespace TelveLia
 
         private bool ChannelSetup(Channel channel)
         {
+            resetRxSequence();
+            resetTxSequence();
             channel.StartMsgFilter(new MessageFilter(UserFilterType.PASS, new byte[] { 0x00, 0x00, 0x02, 0x01 }));
 
             byte[] ID = new byte[] { 0x00, 0x00, 0x02, 0x00, 0x01, 0xC0, 0x00, 0x10, 0x00, 0x03, 0x01 };
@@ -580,6 +583,11 @@ namespace TelveLia
 
         private async void FlashCal_Click(object sender, RoutedEventArgs e)
         {
+            if (this.loadedCalibration == null)
+            {
+                Debug("Please load a calibration token.");
+                return;
+            }
             Data.driver = drivers[0];
             MetroDialogSettings settings = new MetroDialogSettings()
             {

@@ -24,7 +24,7 @@ namespace TelveLia
         private Stopwatch timerACK = null;
         private Flasher flasher = null;
 
-        public Dictionary<ulong, byte[]> receivedMessages = new Dictionary<ulong, byte[]>();
+        public SortedDictionary<ulong, byte[]> receivedMessages = new SortedDictionary<ulong, byte[]>();
         private ulong receiveMessageUID = 1;
 
         private int stMin;
@@ -184,8 +184,7 @@ namespace TelveLia
                 }
                 catch (Exception)
                 {
-                    receiveMore = true;
-                    continue;
+                    return;
                 }
 
                 if (results == null) { return; }

@@ -125,6 +125,8 @@ public class ME711TP2 : Flasher
 
         controller.SetProgress(0);
 
+        try
+        {
         // Load blocks
         if (blocks.Count == 0)
         {
@@ -136,8 +138,6 @@ public class ME711TP2 : Flasher
                 return;
             }
         }
-        try
-        {
             string DllFileName = "";
 
             // Find the driver Dll
@@ -220,6 +220,8 @@ public class ME711TP2 : Flasher
                     }
                     catch(Exception ex)
                     {
+                        controller.SetMessage("An error has occured : " + ex.Message + ". Please try again, if the error persists contact support for assistance.");
+                        controller.SetCancelable(true);
                         return;
                     }
 
@@ -237,6 +239,12 @@ public class ME711TP2 : Flasher
                         Delay(5);
                         recovery = true;
                         goto top;
+                    }
+                    if (sessionStatus == SessionResponse.REJECT)
+                    {
+                        controller.SetMessage("Negative response from ECU for programming session. Contact support.");
+                        controller.SetCancelable(true);
+                        return;
                     }
                     if (sessionStatus == SessionResponse.NEED_SECURITY_ACCESS)
                     {
@@ -799,10 +807,10 @@ public class ME711TP2 : Flasher
 
             controller.SetProgress(++count);
 
-            int i = 0;
+            int i = Math.Min(4, dataCount - 1);
 
             //first
-            tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), packetSizeLow, packetSizeHigh, 0x36, chunk[i++], chunk[i++], chunk[i++], chunk[i++] });
+            tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), packetSizeLow, packetSizeHigh, 0x36 }.Concat(chunk.Take(i)).ToArray());
             incrementTxSequence();
 
             var stopwatch = Stopwatch.StartNew();
@@ -1068,6 +1076,10 @@ public class ME711TP2 : Flasher
             if (response[7] == 0x73)
             {
                 flag = false;
+            }
+            else if (response[9] != 0x23 && response[9] != 0x78)
+            {
+                return false;
             }
             else
             {

@@ -121,6 +121,8 @@ namespace TelveLia
                 this.sa2InstructionTape = sa2InstructionTape;
                 this.controller = controller;
                 controller.SetProgress(0.0);
+                try
+                {
                 if (blocks.Count == 0)
                 {
                     if (!LoadBlocks(inputFilePath))
@@ -130,8 +132,6 @@ namespace TelveLia
                         return;
                     }
                 }
-                try
-                {
                     string DllFileName = "";
                     foreach (SAE.J2534.APIInfo api in SAE.J2534.APIFactory.GetAPIinfo())
                     {
@@ -233,8 +233,10 @@ namespace TelveLia
                                 {
                                     diagnosticSessionStatus = StartDiagnosticSession(false, 0x85);
                                 }
-                                catch (Exception)
+                                catch (Exception e)
                                 {
+                                    controller.SetMessage("An error has occured : " + e.Message + ". Please try again, if the error persists contact support for assistance.");
+                                    controller.SetCancelable(true);
                                     return;
                                 }
                                 if (!recovery && diagnosticSessionStatus == SessionResponse.REJECT)
@@ -252,6 +254,12 @@ namespace TelveLia
                                     recovery = true;
                                     restartFlash = true;
                                     break;
+                                }
+                                else if (diagnosticSessionStatus == SessionResponse.REJECT)
+                                {
+                                    controller.SetMessage("Negative response from ECU for programming session. Contact support.");
+                                    controller.SetCancelable(true);
+                                    return;
                                 }
 
                                 else if (diagnosticSessionStatus == SessionResponse.NEED_SECURITY_ACCESS)
@@ -703,10 +711,10 @@ namespace TelveLia
                 controller.SetProgress(++progress);
 
                 int a = 0;
-                if (size == 4)
+                if (size <= 4)
                 {
                     Debug.WriteLine("Small chunk");
-                    tp20.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, (byte)(0x10 + txSequence), len1, len2, 0x36, b[a++], b[a++], b[a++], b[a++] });
+                    tp20.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, (byte)(0x10 + txSequence), len1, len2, 0x36 }.Concat(b).ToArray());
                     incrementTxSequence();
                     while (tp20.WaitACK())
                     {
@@ -963,6 +971,10 @@ namespace TelveLia
                 if (message[7] == 0x73)
                 {
                     ok = false;
+                }
+                else if (message[9] != 0x23 && message[9] != 0x78)
+                {
+                    return false;
                 }
                 else
                 {
