@@ -77,7 +77,7 @@ namespace TelveLia
             this.window = window;
         }
 
-        public void UpdadeTaskTB(TextBlock tb)
+        public void UpdateTaskTB(TextBlock tb)
         {
             task = tb;
         }

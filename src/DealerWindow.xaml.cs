@@ -58,7 +58,7 @@ namespace TelveLia
             data = n; 
             appVersion.Text = data.appVersion;
             currentTask.Text = data.currentTask;
-            data.UpdadeTaskTB(currentTask);
+            data.UpdateTaskTB(currentTask);
             progressBar.Visibility = Visibility.Hidden;
             System.Windows.Application.Current.ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
             this.Loaded += DealerWindow_Loaded;

@@ -29,7 +29,7 @@ namespace TelveLia
             data = n;
             appVersion.Text = data.appVersion;
             currentTask.Text = data.currentTask;
-            data.UpdadeTaskTB(currentTask);
+            data.UpdateTaskTB(currentTask);
             progressBar.Visibility = Visibility.Hidden;
             this.Loaded += TunesBrowser_Loaded;
         }
