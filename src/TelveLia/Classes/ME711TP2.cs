@@ -795,8 +795,8 @@ public class ME711TP2 : Flasher
             int realDataCount = dataCount;
             realDataCount += 1;
 
-            byte packetSizeLow = (byte)((realDataCount >> 8) & 0xFF);
-            byte packetSizeHigh = (byte)(realDataCount & 0xFF);
+            byte packetSizeHigh = (byte)((realDataCount >> 8) & 0xFF);
+            byte packetSizeLow = (byte)(realDataCount & 0xFF);
             
             if (transferMessage != "")
             {
@@ -810,7 +810,7 @@ public class ME711TP2 : Flasher
             int i = Math.Min(4, dataCount - 1);
 
             //first
-            tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), packetSizeLow, packetSizeHigh, 0x36 }.Concat(chunk.Take(i)).ToArray());
+            tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), packetSizeHigh, packetSizeLow, 0x36 }.Concat(chunk.Take(i)).ToArray());
             incrementTxSequence();
 
             var stopwatch = Stopwatch.StartNew();
@@ -940,16 +940,16 @@ public class ME711TP2 : Flasher
 
     public bool Checksum(int startAddress, int endAddress, byte crc1, byte crc2)
     {
-        byte num1 = (byte)(startAddress & 0xFF);
-        byte num2 = (byte)(startAddress >> 8 & 0xFF);
-        byte num3 = (byte)(startAddress >> 16 & 0xFF);
-        byte num4 = (byte)(endAddress & 0xFF);
-        byte num5 = (byte)(endAddress >> 8 & 0xFF);
-        byte num6 = (byte)(endAddress >> 16 & 0xFF);
+        byte lowStartAdd = (byte)(startAddress & 0xFF);
+        byte midStartAdd = (byte)(startAddress >> 8 & 0xFF);
+        byte highStartAdd = (byte)(startAddress >> 16 & 0xFF);
+        byte lowEndAdd = (byte)(endAddress & 0xFF);
+        byte midEndAdd = (byte)(endAddress >> 8 & 0xFF);
+        byte highEndAdd = (byte)(endAddress >> 16 & 0xFF);
 
-        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), 0x00, 0x0A, 0x31, 0xC5, num3, num2, num1 });
+        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), 0x00, 0x0A, 0x31, 0xC5, highStartAdd, midStartAdd, lowStartAdd });
         incrementTxSequence();
-        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), num6, num5, num4, crc1, crc2 });
+        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), highEndAdd, midEndAdd, lowEndAdd, crc1, crc2 });
         incrementTxSequence();
 
         while (tp20.WaitACK()) ;
@@ -996,16 +996,16 @@ public class ME711TP2 : Flasher
     public bool RequestDownload(int startAddress, int endAddress)
     {
 
-        byte num1 = (byte)(startAddress & 0xFF);
-        byte num2 = (byte)(startAddress >> 8 & 0xFF);
-        byte num3 = (byte)(startAddress >> 16 & 0xFF);
-        int num = endAddress - startAddress + 1;
-        byte num4 = (byte)(num & 0xFF);
-        byte num5 = (byte)(num >> 8 & 0xFF);
-        byte num6 = (byte)(num >> 16 & 0xFF);
-        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), 0x00, 0x08, 0x34, num3, num2, num1, 0x11 });
+        byte lowStartAdd = (byte)(startAddress & 0xFF);
+        byte midStartAdd = (byte)(startAddress >> 8 & 0xFF);
+        byte highStartAdd = (byte)(startAddress >> 16 & 0xFF);
+        int size = endAddress - startAddress + 1;
+        byte lowSize = (byte)(size & 0xFF);
+        byte midSize = (byte)(size >> 8 & 0xFF);
+        byte highSize = (byte)(size >> 16 & 0xFF);
+        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), 0x00, 0x08, 0x34, highStartAdd, midStartAdd, lowStartAdd, 0x11 });
         incrementTxSequence();
-        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), num6, num5, num4 });
+        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), highSize, midSize, lowSize });
         incrementTxSequence();
 
         while (tp20.WaitACK()) ;
@@ -1031,25 +1031,25 @@ public class ME711TP2 : Flasher
 
     private bool EraseFlash(int startAddress, int endAddress, bool fakeErase)
     {
-        byte num1 = (byte)(startAddress & 0xFF);
-        byte num2 = (byte)(startAddress >> 8 & 0xFF);
-        byte num3 = (byte)(startAddress >> 16 & 0xFF);
+        byte lowStartAdd = (byte)(startAddress & 0xFF);
+        byte midStartAdd = (byte)(startAddress >> 8 & 0xFF);
+        byte highStartAdd = (byte)(startAddress >> 16 & 0xFF);
 
         bool IgnoreLastWrite = false;
 
         if (endAddress != 0 & IgnoreLastWrite)
         {
             ++endAddress;
-            int num4 = endAddress / chunkSize + 1;
-            endAddress = num4 * chunkSize;
+            int chunkCount = endAddress / chunkSize + 1;
+            endAddress = chunkCount * chunkSize;
         }
-        byte num5 = (byte)(endAddress & 0xFF);
-        byte num6 = (byte)(endAddress >> 8 & 0xFF);
-        byte num7 = (byte)(endAddress >> 16 & 0xFF);
+        byte lowEndAdd = (byte)(endAddress & 0xFF);
+        byte midEndAdd = (byte)(endAddress >> 8 & 0xFF);
+        byte highEndAdd = (byte)(endAddress >> 16 & 0xFF);
 
-        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), 0x00, 0x0E, 0x31, 0xC4, num3, num2, num1 });
+        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), 0x00, 0x0E, 0x31, 0xC4, highStartAdd, midStartAdd, lowStartAdd });
         incrementTxSequence();
-        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), num7, num6, num5, 0x00, 0x01, 0x02, 0x03 });
+        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), highEndAdd, midEndAdd, lowEndAdd, 0x00, 0x01, 0x02, 0x03 });
         incrementTxSequence();
         tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), 0x04, 0x05 });
         incrementTxSequence();

@@ -827,19 +827,19 @@ namespace TelveLia
 
         public bool Checksum(int startAddress, int endAddress,byte crc1,byte crc2)
         {
-            byte lowEndAdd = (byte)(startAddress & 0xFF);
-            byte midEndAdd = (byte)((startAddress >> 8) & 0xFF);
-            byte highEndAdd = (byte)((startAddress >> 16) & 0xFF);
-            byte lowStartAdd = (byte)(endAddress & 0xFF);
-            byte midStartAdd = (byte)((endAddress >> 8) & 0xFF);
-            byte highStartAdd = (byte)((endAddress >> 16) & 0xFF);
+            byte lowStartAdd = (byte)(startAddress & 0xFF);
+            byte midStartAdd = (byte)((startAddress >> 8) & 0xFF);
+            byte highStartAdd = (byte)((startAddress >> 16) & 0xFF);
+            byte lowEndAdd = (byte)(endAddress & 0xFF);
+            byte midEndAdd = (byte)((endAddress >> 8) & 0xFF);
+            byte highEndAdd = (byte)((endAddress >> 16) & 0xFF);
             tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 
                 (byte)(0x20 + txSequence), 0x00, 10, 0x31, 0xC5, 
-                highEndAdd, midEndAdd, lowEndAdd});
+                highStartAdd, midStartAdd, lowStartAdd});
             incrementTxSequence();
            tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 
-                (byte)(0x10 + txSequence), highStartAdd, 
-                midStartAdd, lowStartAdd,crc1,crc2});
+                (byte)(0x10 + txSequence), highEndAdd, 
+                midEndAdd, lowEndAdd,crc1,crc2});
             incrementTxSequence();
             while (tp20.WaitACK())
             {
@@ -874,20 +874,20 @@ namespace TelveLia
 
         public bool RequestDownload(int startAddress, int endAddress)
         {
-            byte lowEndAdd = (byte)(startAddress & 0xFF);
-            byte midEndAdd = (byte)((startAddress >> 8) & 0xFF);
-            byte highEndAdd = (byte)((startAddress >> 16) & 0xFF);
-            int s = endAddress - startAddress + 1;
-            byte lowStartAdd = (byte)(s & 0xFF);
-            byte midStartAdd = (byte)((s >> 8) & 0xFF);
-            byte highStartAdd = (byte)((s >> 16) & 0xFF);
+            byte lowStartAdd = (byte)(startAddress & 0xFF);
+            byte midStartAdd = (byte)((startAddress >> 8) & 0xFF);
+            byte highStartAdd = (byte)((startAddress >> 16) & 0xFF);
+            int size = endAddress - startAddress + 1;
+            byte lowSize = (byte)(size & 0xFF);
+            byte midSize = (byte)((size >> 8) & 0xFF);
+            byte highSize = (byte)((size >> 16) & 0xFF);
             tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 
-                (byte)(0x20 + txSequence), 0x00, 0x08, 0x34, highEndAdd, 
-                midEndAdd, lowEndAdd, 0x11 });
+                (byte)(0x20 + txSequence), 0x00, 0x08, 0x34, highStartAdd, 
+                midStartAdd, lowStartAdd, 0x11 });
             incrementTxSequence();
             tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 
-                (byte)(0x10 + txSequence), highStartAdd, midStartAdd, 
-                lowStartAdd });
+                (byte)(0x10 + txSequence), highSize, midSize, 
+                lowSize });
             incrementTxSequence();
             while (tp20.WaitACK())
             {
@@ -910,25 +910,25 @@ namespace TelveLia
 
         private bool EraseFlash(int startAddress, int endAddress,bool fakeErase = false)
         {
-            byte lowEndAdd = (byte)(startAddress & 0xFF);
-            byte midEndAdd = (byte)((startAddress >> 8) & 0xFF);
-            byte highEndAdd = (byte)((startAddress >> 16) & 0xFF);
+            byte lowStartAdd = (byte)(startAddress & 0xFF);
+            byte midStartAdd = (byte)((startAddress >> 8) & 0xFF);
+            byte highStartAdd = (byte)((startAddress >> 16) & 0xFF);
             bool paddEnd = false;
             if ((endAddress != 0) & paddEnd)
             {
                 endAddress++;
-                int r = endAddress / this.chunkSize + 1;
-                endAddress = r * this.chunkSize;
+                int chunkCount = endAddress / this.chunkSize + 1;
+                endAddress = chunkCount * this.chunkSize;
             }
-            byte lowStartAdd = (byte)(endAddress & 0xFF);
-            byte midStartAdd = (byte)((endAddress >> 8) & 0xFF);
-            byte highStartAdd = (byte)((endAddress >> 16) & 0xFF);
+            byte lowEndAdd = (byte)(endAddress & 0xFF);
+            byte midEndAdd = (byte)((endAddress >> 8) & 0xFF);
+            byte highEndAdd = (byte)((endAddress >> 16) & 0xFF);
             tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 
-                (byte)(0x20 + txSequence), 0x00, 14, 0x31, 0xC4, highEndAdd,
-                midEndAdd, lowEndAdd });
+                (byte)(0x20 + txSequence), 0x00, 14, 0x31, 0xC4, highStartAdd,
+                midStartAdd, lowStartAdd });
             incrementTxSequence();
             tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 
-                (byte)(0x20 + txSequence), highStartAdd, midStartAdd, lowStartAdd, 0x00, 0x01, 0x02, 0x03 });
+                (byte)(0x20 + txSequence), highEndAdd, midEndAdd, lowEndAdd, 0x00, 0x01, 0x02, 0x03 });
             incrementTxSequence();
             tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 
                 (byte)(0x10 + txSequence), 0x04, 0x05 });
