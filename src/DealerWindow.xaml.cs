@@ -51,11 +51,11 @@ namespace TelveLia
         public ProgressDialogController flashController = null;
         public ProgressDialogController controller = null;
 
-        public DealerWindow(Data n)
+        public DealerWindow(Data data)
         {
             ControlzEx.Theming.ThemeManager.Current.ChangeTheme(this, "Dark.Olive");
             InitializeComponent();
-            data = n; 
+            this.data = data;
             appVersion.Text = data.appVersion;
             currentTask.Text = data.currentTask;
             data.UpdateTaskTB(currentTask);
@@ -428,12 +428,12 @@ namespace TelveLia
                 return false;
         }
 
-        private void SetPartNumber(string brutePartNumber)
+        private void SetPartNumber(string rawPartNumber)
         {
             partNumber = "";
-            for (int i = 0; i < brutePartNumber.Length; i++)
+            for (int i = 0; i < rawPartNumber.Length; i++)
             {
-                partNumber += brutePartNumber[i];
+                partNumber += rawPartNumber[i];
             }
         }
 

@@ -23,10 +23,10 @@ namespace TelveLia
         public ProgressDialogController controller = null;
         public Tune selectedTune = null;
 
-        public TunesBrowser(Data n)
+        public TunesBrowser(Data data)
         {
             InitializeComponent();
-            data = n;
+            this.data = data;
             appVersion.Text = data.appVersion;
             currentTask.Text = data.currentTask;
             data.UpdateTaskTB(currentTask);

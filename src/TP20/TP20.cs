@@ -228,8 +228,8 @@ namespace TelveLia
                             //Last frame expecting an ACK
                             if (data[4] >> 4 == 0x1)
                             {
-                                byte buffer = (byte)(data[4] & 0x0F);
-                                SendMessage(new byte[] { 0x00, 0x00, flasher.txIdPrefix, flasher.txId, (byte)(0xB0 + GetNextSequence(buffer)) });
+                                byte sequence = (byte)(data[4] & 0x0F);
+                                SendMessage(new byte[] { 0x00, 0x00, flasher.txIdPrefix, flasher.txId, (byte)(0xB0 + GetNextSequence(sequence)) });
                                 timerLastMessageSent.Restart();
                             }
                         }
@@ -300,13 +300,13 @@ namespace TelveLia
             return msg;
         }
 
-        private byte GetNextSequence(byte actualSequence)
+        private byte GetNextSequence(byte currentSequence)
         {
-            if (actualSequence == 0x0F)
+            if (currentSequence == 0x0F)
             {
                 return 0x00;
             }
-            return (byte)(actualSequence + 1);
+            return (byte)(currentSequence + 1);
         }
 
         private void LogMessage(string message)

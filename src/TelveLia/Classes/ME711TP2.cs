@@ -767,22 +767,22 @@ public class ME711TP2 : Flasher
         // Compress data in another thread because its CPU intensive.
         BCB2000Compressor.compressionCompleted.Reset();
 
-        var compressdata = Task.Run(() => { return BCB2000Compressor.CompressEncrypt((uint)CHUNK_SIZE, data, KEY, false); });
+        var compression = Task.Run(() => { return BCB2000Compressor.CompressEncrypt((uint)CHUNK_SIZE, data, KEY, false); });
 
         while (!BCB2000Compressor.compressionCompleted.IsSet)
         {
             tp20.ReceiveMessage();
         }
 
-        byte[] tmpdata = compressdata.Result;
+        byte[] compressed = compression.Result;
 
-        byte[] data2 = new byte[tmpdata.Length + 2];
-        data2[0] = 0x1A;
-        data2[1] = 0x01;
+        byte[] payload = new byte[compressed.Length + 2];
+        payload[0] = 0x1A;
+        payload[1] = 0x01;
 
-        Array.Copy(tmpdata, 0, data2, 2, tmpdata.Length);
+        Array.Copy(compressed, 0, payload, 2, compressed.Length);
 
-        List<byte[]> chunks = SplitByteArray(data2, CHUNK_SIZE - 1);
+        List<byte[]> chunks = SplitByteArray(payload, CHUNK_SIZE - 1);
 
         int total = chunks.Count;
         int count = 0;
@@ -1068,14 +1068,14 @@ public class ME711TP2 : Flasher
         incrementTxSequence();
         while (tp20.WaitACK()) ;
 
-        bool flag = true;
-        while (flag)
+        bool erasing = true;
+        while (erasing)
         {
             response = tp20.GetResponse(new byte[] { 0x73, 0x7f });
 
             if (response[7] == 0x73)
             {
-                flag = false;
+                erasing = false;
             }
             else if (response[9] != 0x23 && response[9] != 0x78)
             {
@@ -1201,12 +1201,12 @@ public class ME711TP2 : Flasher
         expectingA8 = true;
         while (tp20.WaitACK()) ;
 
-        bool flag = false;
+        bool sessionStarted = false;
 
         int receivedMessageCount = 0;
         int errorCount = 0;
 
-        while (!flag)
+        while (!sessionStarted)
         {
 
 
@@ -1214,7 +1214,7 @@ public class ME711TP2 : Flasher
 
             if (response[7] == 0x50)
             {
-                flag = true;
+                sessionStarted = true;
             }
             else if (response[7] == 0x7F)
             {
@@ -1413,9 +1413,9 @@ public class ME711TP2 : Flasher
             Thread.Sleep(5);
 
             // Resolve SA2 key
-            uint seed = ResolveSA2(seedString);
+            uint seedSolution = ResolveSA2(seedString);
 
-            byte[] key = BitConverter.GetBytes(seed);
+            byte[] key = BitConverter.GetBytes(seedSolution);
 
             // Send
             tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x20 + txSequence), 0x00, 0x06, 0x27, 0x02, key[3], key[2], key[1] });

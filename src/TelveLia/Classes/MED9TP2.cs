@@ -586,25 +586,25 @@ namespace TelveLia
             byte[] message = tp20.GetResponse(new byte[] { 0x67, 0x7F });
             if (message[7] == 0x67)
             {
-                byte[] byteToSa2 = new byte[4];
-                byteToSa2[0] = message[9];
-                byteToSa2[1] = message[10];
-                byteToSa2[2] = message[11];
+                byte[] seedArray = new byte[4];
+                seedArray[0] = message[9];
+                seedArray[1] = message[10];
+                seedArray[2] = message[11];
                 message = tp20.GetNextResponse();
                 for (int i = 0; i < message.Length; i++)
                 {
                     Debug.Write($"0x{message[i]:X} ");
                 }
                 Debug.WriteLine("");
-                byteToSa2[3] = message[5];
-                if (byteToSa2[0] == 0 && byteToSa2[1] == 0 && byteToSa2[2] == 0)
+                seedArray[3] = message[5];
+                if (seedArray[0] == 0 && seedArray[1] == 0 && seedArray[2] == 0)
                 {
                     Debug.WriteLine("Seed already resolved");
                     return true;
                 }
                 Thread.Sleep(5);
 
-                string seedString = "0x" + Convert.ToHexString(byteToSa2);
+                string seedString = "0x" + Convert.ToHexString(seedArray);
                 uint seedSolution = ResolveSA2(seedString);
                 byte[] seedSolved = BitConverter.GetBytes(seedSolution);
 
@@ -681,40 +681,40 @@ namespace TelveLia
         private bool TransferData(byte[] data,bool noCompression = false)
         {
             BCB2000Compressor.compressionCompleted.Reset();
-            Task<byte[]> r = Task.Run(() => BCB2000Compressor.CompressEncrypt((uint)CHUNK_SIZE, data, KEY,noCompression));
+            Task<byte[]> compression = Task.Run(() => BCB2000Compressor.CompressEncrypt((uint)CHUNK_SIZE, data, KEY,noCompression));
             
             while (!BCB2000Compressor.compressionCompleted.IsSet)
             {
                 tp20.ReceiveMessage();
             }
-            byte[] ba = r.Result;
+            byte[] compressed = compression.Result;
 
-            byte[] aArray = new byte[ba.Length + 2];
-            aArray[0] = (byte)(0x1A);
-            aArray[1] = (byte)0x01;
-            Array.Copy(ba, 0, aArray, 2, ba.Length);
+            byte[] payload = new byte[compressed.Length + 2];
+            payload[0] = (byte)(0x1A);
+            payload[1] = (byte)0x01;
+            Array.Copy(compressed, 0, payload, 2, compressed.Length);
 
-            List<byte[]> compressedBlocks = SplitByteArray(aArray, CHUNK_SIZE - 0x1);
+            List<byte[]> compressedBlocks = SplitByteArray(payload, CHUNK_SIZE - 0x1);
             var total = compressedBlocks.Count;
             int progress = 0;
             controller.Maximum = total;
-            foreach (byte[] b in compressedBlocks)
+            foreach (byte[] chunk in compressedBlocks)
             {
-                int size = b.Length;
+                int size = chunk.Length;
                 int len = (size + 1);
-                byte len1 = (byte)((len >> 8) & 0xFF);
-                byte len2 = (byte)(len & 0xFF);
+                byte packetSizeHigh = (byte)((len >> 8) & 0xFF);
+                byte packetSizeLow = (byte)(len & 0xFF);
                 if (transferMessage != "")
                 {
                     controller.SetMessage(transferMessage + Environment.NewLine + Environment.NewLine + $"Battery voltage: {Math.Round((double)(tp20.channel.MeasureBatteryVoltage() / 1000f), 1)} V");
                 }
                 controller.SetProgress(++progress);
 
-                int a = 0;
+                int i = 0;
                 if (size <= 4)
                 {
                     Debug.WriteLine("Small chunk");
-                    tp20.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, (byte)(0x10 + txSequence), len1, len2, 0x36 }.Concat(b).ToArray());
+                    tp20.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, (byte)(0x10 + txSequence), packetSizeHigh, packetSizeLow, 0x36 }.Concat(chunk).ToArray());
                     incrementTxSequence();
                     while (tp20.WaitACK())
                     {
@@ -734,40 +734,40 @@ namespace TelveLia
                     }
                     break;
                 }
-                tp20.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, (byte)(0x20 + txSequence), len1, len2, 0x36, b[a++], b[a++], b[a++], b[a++] });
+                tp20.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, (byte)(0x20 + txSequence), packetSizeHigh, packetSizeLow, 0x36, chunk[i++], chunk[i++], chunk[i++], chunk[i++] });
                 incrementTxSequence();
-                while (a < size)
+                while (i < size)
                 {
-                    int byten = (size - a);
-                    if (byten >= 8)
+                    int remainingData = (size - i);
+                    if (remainingData >= 8)
                     {
-                        tp20.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, (byte)(0x20 + txSequence), b[a++], b[a++], b[a++], b[a++], b[a++], b[a++], b[a++] });
+                        tp20.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, (byte)(0x20 + txSequence), chunk[i++], chunk[i++], chunk[i++], chunk[i++], chunk[i++], chunk[i++], chunk[i++] });
                         incrementTxSequence();
                         continue;
                     }
                     byte[] cmd = null;
-                    switch (byten)
+                    switch (remainingData)
                     {
                         case 1:
-                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), b[a++] };
+                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), chunk[i++] };
                             break;
                         case 2:
-                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), b[a++], b[a++] };
+                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), chunk[i++], chunk[i++] };
                             break;
                         case 3:
-                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), b[a++], b[a++], b[a++] };
+                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), chunk[i++], chunk[i++], chunk[i++] };
                             break;
                         case 4:
-                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), b[a++], b[a++], b[a++], b[a++] };
+                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), chunk[i++], chunk[i++], chunk[i++], chunk[i++] };
                             break;
                         case 5:
-                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), b[a++], b[a++], b[a++], b[a++], b[a++] };
+                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), chunk[i++], chunk[i++], chunk[i++], chunk[i++], chunk[i++] };
                             break;
                         case 6:
-                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), b[a++], b[a++], b[a++], b[a++], b[a++], b[a++] };
+                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), chunk[i++], chunk[i++], chunk[i++], chunk[i++], chunk[i++], chunk[i++] };
                             break;
                         case 7:
-                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), b[a++], b[a++], b[a++], b[a++], b[a++], b[a++], b[a++] };
+                            cmd = new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), chunk[i++], chunk[i++], chunk[i++], chunk[i++], chunk[i++], chunk[i++], chunk[i++] };
                             break;
                     }
                     if (cmd == null)
@@ -964,13 +964,13 @@ namespace TelveLia
             {
             }
             Debug.WriteLine("ACK received");
-            bool ok = true;
-            while (ok)
+            bool erasing = true;
+            while (erasing)
             {
                 message = tp20.GetResponse(new byte[] { 0x73, 0x7F });
                 if (message[7] == 0x73)
                 {
-                    ok = false;
+                    erasing = false;
                 }
                 else if (message[9] != 0x23 && message[9] != 0x78)
                 {
@@ -993,11 +993,11 @@ namespace TelveLia
             int expectedIndex, int expectedByte)
         {
             byte[] message = null;
-            int _try = 0;
-            int btw = 0;
+            int receivedByteError = 0;
+            int errorCount = 0;
             while (message == null)
             {
-                if (btw > 10)
+                if (errorCount > 10)
                 {
                     message=null;
                     break;
@@ -1030,7 +1030,7 @@ namespace TelveLia
                     else if (message[4] == 0xa3)
                     {
                         channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 0xa1, 0x0f, 0xc1, 0xff, speed_interval, 255 });
-                        btw = 0;
+                        errorCount = 0;
                         message = null;
                         Thread.Sleep(1);
                         continue;
@@ -1047,16 +1047,16 @@ namespace TelveLia
                         }
                         continue;
                     }
-                    if (_try == 5)
+                    if (receivedByteError == 5)
                     {
                         message= null;
                         break;
                     }
-                    ++_try;
+                    ++receivedByteError;
                 }
                 catch (Exception ex)
                 {
-                    btw++;
+                    errorCount++;
                     continue;
                 }
             }
@@ -1071,15 +1071,15 @@ namespace TelveLia
             while (tp20.WaitACK())
             {
             }
-            bool waitForResponse = false;
+            bool sessionStarted = false;
             int _try = 0;
             int btw = 0;
-            while (!waitForResponse)
+            while (!sessionStarted)
             {
                 byte[] message = tp20.GetResponse(new byte[] { 0x50, 0x7F, 0xA8 });
                 if (message[7] == 0x50)
                 {
-                    waitForResponse = true;
+                    sessionStarted = true;
                 }
                 else if (message[7] == 0x7F)
                 {
