@@ -436,7 +436,7 @@ namespace TelveLia
 
                                     foreach (var sa2String in sa2StringList)
                                     {
-                                        sa2List.Add((byte)HexStringToByte(sa2String));
+                                        sa2List.Add(HexStringToByte(sa2String));
                                     }
 
                                     var tune = new Tune

@@ -666,7 +666,7 @@ namespace TelveLia
                     }
                     else
                     {
-                        LinkedList<int> start = new LinkedList<int>(); ;
+                        LinkedList<int> start = new LinkedList<int>();
                         LinkedList<int> end = new LinkedList<int>();
                         data.smartWriting = smartWrite;
                         data.fullWrite = fullWrite;

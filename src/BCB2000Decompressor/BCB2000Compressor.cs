@@ -117,7 +117,7 @@ public static class BCB2000Compressor
         var compressedData = new List<byte>();
         uint currentMessageSize = 0;
 
-        while ((ulong)currentMessageSize < (ulong)data.Length)
+        while (currentMessageSize < data.Length)
         {
             uint maxRawDataSize = Math.Min(maxBlockSize - 2, (uint)data.Length - currentMessageSize);
 
@@ -135,7 +135,7 @@ public static class BCB2000Compressor
                 if (data[i] == data[i + 1])
                 {
                     start = i;
-                    uint repeatSize = (uint)1;
+                    uint repeatSize = 1;
 
                     for (uint j = start + 1; j < Math.Min(start + 0x1000, (uint)data.Length) && data[start] == data[j]; j++)
                     {

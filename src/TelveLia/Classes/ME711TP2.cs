@@ -53,7 +53,7 @@ public class ME711TP2 : Flasher
             uint crc = i;
             for (int j = 0; j < 8; j++)
             {
-                crc = (crc >> 1) ^ (uint)(((crc & 1) != 0) ? 0xEDB88320 : 0);
+                crc = (crc >> 1) ^ (((crc & 1) != 0) ? 0xEDB88320 : 0);
             }
             Crc32Table[i] = crc;
         }
@@ -1018,7 +1018,7 @@ public class ME711TP2 : Flasher
         }
         if (response.Length == 10)
         {
-            CHUNK_SIZE = (int)(response[8] << 8 | response[9]);
+            CHUNK_SIZE = response[8] << 8 | response[9];
         }
         else
 

@@ -653,7 +653,7 @@ namespace TelveLia
             this.txIdPrefix = message[9];
             channel.ClearMsgFilters();
             channel.StartMsgFilter(new SAE.J2534.MessageFilter(SAE.J2534.UserFilterType.PASS, new byte[] { 0x00, 0x00, this.rxIdPrefix, this.rxId }));
-            channel.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, 0xa0, 0x0f, 0xc1, byte.MaxValue, speed_interval, byte.MaxValue });
+            channel.SendMessage(new byte[] { 0x00, 0x00, this.txIdPrefix, this.txId, 0xa0, 0x0f, 0xc1, 0xff, speed_interval, 0xff });
             try
             {
                 message = channel.GetMessage().Messages[0].Data;
@@ -690,8 +690,8 @@ namespace TelveLia
             byte[] compressed = compression.Result;
 
             byte[] payload = new byte[compressed.Length + 2];
-            payload[0] = (byte)(0x1A);
-            payload[1] = (byte)0x01;
+            payload[0] = 0x1A;
+            payload[1] = 0x01;
             Array.Copy(compressed, 0, payload, 2, compressed.Length);
 
             List<byte[]> compressedBlocks = SplitByteArray(payload, CHUNK_SIZE - 0x1);
@@ -706,7 +706,7 @@ namespace TelveLia
                 byte packetSizeLow = (byte)(len & 0xFF);
                 if (transferMessage != "")
                 {
-                    controller.SetMessage(transferMessage + Environment.NewLine + Environment.NewLine + $"Battery voltage: {Math.Round((double)(tp20.channel.MeasureBatteryVoltage() / 1000f), 1)} V");
+                    controller.SetMessage(transferMessage + Environment.NewLine + Environment.NewLine + $"Battery voltage: {Math.Round(tp20.channel.MeasureBatteryVoltage() / 1000f, 1)} V");
                 }
                 controller.SetProgress(++progress);
 
@@ -727,7 +727,7 @@ namespace TelveLia
                         {
                             ok = true;
                         }
-                        else if (response[7] == (byte)0x7F)
+                        else if (response[7] == 0x7F)
                         {
                             return false;
                         }
@@ -1023,13 +1023,13 @@ namespace TelveLia
                     }
                     else if (message[4] == 0xa1)
                     {
-                        channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 0xa1, 0x0f, 0x8a, 0xff, 0x4a, 255 });
+                        channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 0xa1, 0x0f, 0x8a, 0xff, 0x4a, 0xff });
                         if (expectedByte != 0xa1)
                             message = null;
                     }
                     else if (message[4] == 0xa3)
                     {
-                        channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 0xa1, 0x0f, 0xc1, 0xff, speed_interval, 255 });
+                        channel.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 0xa1, 0x0f, 0xc1, 0xff, speed_interval, 0xff });
                         errorCount = 0;
                         message = null;
                         Thread.Sleep(1);
@@ -1104,7 +1104,7 @@ namespace TelveLia
                     tp20.WaitACK();
                     if (tp20.A8)
                     {
-                        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 168 });
+                        tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 0xA8 });
                         break;
                     }
                 }
@@ -1179,7 +1179,7 @@ namespace TelveLia
             uint seed = Convert.ToUInt32(seedString, 16);
             // Execute Seed/Key
             Sa2SeedKey sa2 = new Sa2SeedKey(this.sa2InstructionTape, seed);
-            return sa2.Execute(); ;
+            return sa2.Execute();
         }
         private void incrementTxSequence()
         {
