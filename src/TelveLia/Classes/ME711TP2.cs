@@ -141,9 +141,7 @@ public class ME711TP2 : Flasher
             string DllFileName = "";
 
             // Find the driver Dll
-            var apiinfos = SAE.J2534.APIFactory.GetAPIinfo();
-
-            foreach (var api in apiinfos)
+            foreach (var api in SAE.J2534.APIFactory.GetAPIinfo())
             {
                 if (api.Name.ToLower().Contains(Data.driver))
                 {
@@ -158,13 +156,6 @@ public class ME711TP2 : Flasher
                 controller.SetCancelable(true);
                 return;
             }
-
-            int blockCount = 0;
-            int blockError = 0;
-
-            int blockEraseErrorCount = 0;
-
-            int blockRequestDownloadErrorCount = 0;
 
             if (blocks.Count == 3)
             {
@@ -387,10 +378,6 @@ public class ME711TP2 : Flasher
                         controller.SetCancelable(true);
                         return;
                     }
-
-                    // Reset counter
-                    blockRequestDownloadErrorCount = 0;
-                    blockEraseErrorCount = 0;
 
                     controller.SetProgress(0);
 
@@ -792,8 +779,7 @@ public class ME711TP2 : Flasher
         foreach (byte[] chunk in chunks)
         {
             int dataCount = chunk.Length;
-            int realDataCount = dataCount;
-            realDataCount += 1;
+            int realDataCount = dataCount + 1;
 
             byte packetSizeHigh = (byte)((realDataCount >> 8) & 0xFF);
             byte packetSizeLow = (byte)(realDataCount & 0xFF);
@@ -1063,7 +1049,6 @@ public class ME711TP2 : Flasher
             return fakeErase;
         }
 
-        bool sendChecksumRequest = false;
         tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, (byte)(0x10 + txSequence), 0x00, 0x02, 0x33, 0xC4 });
         incrementTxSequence();
         while (tp20.WaitACK()) ;
@@ -1202,9 +1187,6 @@ public class ME711TP2 : Flasher
         while (tp20.WaitACK()) ;
 
         bool sessionStarted = false;
-
-        int receivedMessageCount = 0;
-        int errorCount = 0;
 
         while (!sessionStarted)
         {

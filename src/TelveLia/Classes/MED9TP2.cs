@@ -147,10 +147,6 @@ namespace TelveLia
                         controller.SetCancelable(true);
                         break;
                     }
-                    int blockCount = 0;
-                    int blockError = 0;
-                    int blockEraseErrorCount = 0;
-                    int blockRequestDownloadErrorCount = 0;
                     if (blocks.Count == 3){
                         await window.Dispatcher.Invoke(async () =>
                         {
@@ -395,8 +391,6 @@ namespace TelveLia
                                     controller.SetCancelable(true);
                                     return;
                                 }
-                                blockRequestDownloadErrorCount = 0;
-                                blockEraseErrorCount = 0;
                                 controller.SetProgress(0.0);
                                 controller.SetMessage($"Writing block {i + 1} / {blocks.Count} into flash memory...");
                                 if (!TransferData(blocks.ElementAt(i),i == 1))
@@ -546,12 +540,10 @@ namespace TelveLia
         protected virtual bool LoadBlocks(string inputFilePath)
         {
             if (!ReadByteFromFile(inputFilePath)) return false;
-            var test = SelectBytesWithAddressRange(0x00, 0x02);
 
             /*Block addresses are predefined and will not change*/
             LinkedList<int> blockStart = new LinkedList<int>();
             LinkedList<int> blockEnd = new LinkedList<int>();
-            var len = byteArray.Length;
             Debug.WriteLine("Using MED9.1 MEMORY SCHEME");
             blockStart.AddLast(0x20000);
             blockStart.AddLast(0xa0000);
@@ -639,7 +631,7 @@ namespace TelveLia
             {
                 message = channel.GetMessage().Messages[0].Data;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -658,7 +650,7 @@ namespace TelveLia
             {
                 message = channel.GetMessage().Messages[0].Data;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -956,7 +948,6 @@ namespace TelveLia
                 break;
             }
             while (waitFlashComplete);
-            bool eraseComplete = false;
             tp20.SendMessage(new byte[] { 0x00, 0x00, txIdPrefix, txId, 
                 (byte)(0x10 + txSequence), 0x00, 0x02, 0x33, 0xC4 });
             incrementTxSequence();
@@ -1054,7 +1045,7 @@ namespace TelveLia
                     }
                     ++receivedByteError;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     errorCount++;
                     continue;
@@ -1072,8 +1063,6 @@ namespace TelveLia
             {
             }
             bool sessionStarted = false;
-            int _try = 0;
-            int btw = 0;
             while (!sessionStarted)
             {
                 byte[] message = tp20.GetResponse(new byte[] { 0x50, 0x7F, 0xA8 });
